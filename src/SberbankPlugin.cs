@@ -208,6 +208,8 @@ namespace Resto.Front.Api.SberbankPlugin
 
       // Attaches any stored slip for the order after the cash cheque.
       this.subscriptions.Push(PluginContext.Notifications.SubscribeOnCashChequePrinting(CashChequePringing));
+      // Puts the stored slip into the order receipt's "bank_slip" section.
+      this.subscriptions.Push(new PrintHandler());
 
       if (Properties.Settings.Default.UseSpasibo)
       {

@@ -37,10 +37,10 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
         /// <exception cref="Exception">PCX initialization error</exception>
         private static winpcxLib.WinPCXCtrl InitPCX()
         {
-            // The COM class is found by CLSID, so the component must be registered on the machine;
-            // if it is not, classType is null and CreateInstance throws.
+            // The control is constructed directly from its interop class (no COM activation on
+            // Mono); the CLSID lookup below is no longer used to create it.
             var classType = Type.GetTypeFromCLSID(new Guid("1DAE2161-9E2E-4C2E-AA58-E66A552DE8F5"));
-            if (Activator.CreateInstance(classType) is winpcxLib.WinPCXCtrl pcx)
+            if (new winpcxLib.WinPCXCtrl() is winpcxLib.WinPCXCtrl pcx)
             {
                 pcx.ConnectionString = Properties.Settings.Default.ConnectionString;
                 pcx.ConnectTimeout = Properties.Settings.Default.ConnectTimeout;
@@ -83,7 +83,7 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
         /// <param name="hash">Хэш-код карты</param>
         /// <param name="items">состав чека</param>
         /// <returns>AuthPoints_V1 result</returns>
-        public static SpasiboInfo GetBalance(string receipt, string cheque, string pan4, string hash, List<ChequeItem> items)
+        public static SpasiboInfo GetBalance(string receipt, string cheque, string pan4, string hash, List<ChequeItem> items = null)
         {
             try
             {

@@ -53,7 +53,7 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
             InfoResult result = new InfoResult();
             try
             {
-                Server server = (Server)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("{2DB7F353-0A33-4263-AACE-1CEA09D8C0EF}")));
+                Server server = new Server();
                 // CardType 0 is sent before function 5002, the card read.
                 server.SParam("CardType", 0);
                 int RetCode = server.NFun(5002);
@@ -103,10 +103,10 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
         /// failures reach the caller as exceptions. The same holds for Sverka, ShortReport and
         /// Report.
         /// </summary>
-        public static Result Void(decimal sum, string RRN, int? department)
+        public static Result Void(decimal sum, string RRN, int? department = null)
         {
             Result result = new Result();
-            Server server = (Server)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("{2DB7F353-0A33-4263-AACE-1CEA09D8C0EF}")));
+            Server server = new Server();
             // The amount is always sent as zero here; the sum argument is never used, and the
             // operation is identified by the RRN alone.
             server.SParam("Amount", 0);
@@ -140,7 +140,7 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
             Result result = new Result();
             try
             {
-                Server server = (Server)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("{2DB7F353-0A33-4263-AACE-1CEA09D8C0EF}")));
+                Server server = new Server();
 
                 // Same kopeck conversion as in Pay: 50.10 becomes 5010, with truncation and int
                 // overflow for very large sums.
@@ -190,7 +190,7 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
             Result result = new Result();
             try
             {
-                Server server = (Server)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("{2DB7F353-0A33-4263-AACE-1CEA09D8C0EF}")));
+                Server server = new Server();
 
                 server.SParam("Amount", (int)(sum * 100));
 
@@ -225,7 +225,7 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
             Result result = new Result();
             // Function 6000 is the reconciliation. Its cheque text is returned for printing only
             // when the return code is 0.
-            Server server = (Server)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("{2DB7F353-0A33-4263-AACE-1CEA09D8C0EF}")));
+            Server server = new Server();
 
             int RetCode = server.NFun(6000);
             if (RetCode == 0)
@@ -246,7 +246,7 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
         public static Result ShortReport()
         {
             Result result = new Result();
-            Server server = (Server)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("{2DB7F353-0A33-4263-AACE-1CEA09D8C0EF}")));
+            Server server = new Server();
 
             int RetCode = server.NFun(7004);
             if (RetCode == 0)
@@ -267,7 +267,7 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
         public static Result Report()
         {
             Result result = new Result();
-            Server server = (Server)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("{2DB7F353-0A33-4263-AACE-1CEA09D8C0EF}")));
+            Server server = new Server();
 
             int RetCode = server.NFun(7000);
             if (RetCode == 0)
@@ -299,7 +299,7 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
                 // creates its own COM server object, as all the other methods do.
                 if (_server == null)
                 {
-                    server = (Server)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("{2DB7F353-0A33-4263-AACE-1CEA09D8C0EF}")));
+                    server = new Server();
 
                 }
                 else

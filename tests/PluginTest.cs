@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Resto.Front.Api.SberbankPlugin.Properties;
+using Resto.Front.Api.SberbankPlugin.SberbankProcessing;
+using Resto.Front.Api.StandIn;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Resto.Front.Api.SberbankPlugin.Tests
+{
+    /// <summary>
+    /// Each test gets a fresh in-memory host (one folder for the whole run, since the bonus storage
+    /// keeps the first data folder it sees); settings a test changes are put back after it.
+    /// </summary>
+    public abstract class PluginTest : IDisposable
+    {
+        protected static readonly string Root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sberbank-plugin-tests-" + Guid.NewGuid().ToString("N"))).FullName;
+        protected readonly Host host = Host.Install(Root);
+        private readonly Dictionary<string, object> changed = new Dictionary<string, object>();
+
+        protected void Set(string name, object value)
+        {
+            if (!changed.ContainsKey(name))
+                changed[name] = Settings.Default[name];
+            Settings.Default[name] = value;
+        }
+
+        public virtual void Dispose()
+        {
+            foreach (var setting in changed)
+                Settings.Default[setting.Key] = setting.Value;
+            SberbankPlugin.Bins.Clear();
+            SberbankPlugin.Slips.Clear();
+            Sberbank._server = null;
+        }
+    }
+}
