@@ -20,6 +20,17 @@ namespace Resto.Front.Api.SberbankPlugin.Tests
         protected readonly Host host = Host.Install(Root);
         private readonly Dictionary<string, object> changed = new Dictionary<string, object>();
 
+        /// <summary>
+        /// Presents a card on the pinpad stand-in (stubs/SBRFSRV) and sets the terminal's mode
+        /// (charge, interrupt, verify, decline); its journal is kept beside the config for the run.
+        /// </summary>
+        protected static void Pinpad(string mode = "charge", string card = "4276380012345678", string cardType = "1", string hash = "A1B2C3D4", string ownCard = "1")
+        {
+            var config = Path.Combine(Root, "pinpad.cfg");
+            File.WriteAllText(config, $"Card={card}\nCardType={cardType}\nHash={hash}\nOwnCard={ownCard}\nMode={mode}\n");
+            Environment.SetEnvironmentVariable("SBRFSRV_CONFIG", config);
+        }
+
         protected void Set(string name, object value)
         {
             if (!changed.ContainsKey(name))
