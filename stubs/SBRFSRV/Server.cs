@@ -13,6 +13,7 @@
 //             verify: 4000 returns 4134.  decline: 4000 and 4002 return 12.
 //   Journal   journal file path (default sbrfsrv-journal.txt beside the config; relative = to it)
 //   TermNum   terminal number (default 00000001)
+//   Cut       hex code of the character that cuts the slip copies apart (default 01; e.g. 1B)
 // Functions: 4000 pay, 4002 refund (by RRN with Track2 QSELECT, else Amount on the presented
 // card), 4003 void by RRN, 5002 read card, 6000 reconciliation (closes the batch), 7000 report,
 // 7004 short report. Amount is in kopecks. Outputs: RRN, Cheque and the card params.
@@ -25,7 +26,8 @@
 //   kind(PAY/REFUND)|RRN|amount in kopecks|masked card|department or -|batch (0 = open,
 //   N = closed by the N-th reconciliation)|voided (0/1)|time yyyy-MM-dd HH:mm:ss|RRN refunded or empty
 // Cheque: slip lines joined by "\r\n"; payment, refund and void slips hold a client and a cashier
-// copy separated by '\x01'. GParamString of a name never set gives "".
+// copy, each ending in a line of spaces (paper feed), separated by the Cut character.
+// GParamString of a name never set gives "".
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -234,9 +236,10 @@ namespace SBRFSRV
                 + (dept == "-" ? "" : "ОТДЕЛ: " + dept + "\r\n") + "ОДОБРЕНО\r\n";
         }
 
-        static string Copies(string slip)
+        string Copies(string slip)
         {
-            return slip + "КОПИЯ КЛИЕНТА\x01" + slip + "КОПИЯ КАССИРА";
+            var cut = (char)Convert.ToInt32(Cfg("Cut", "01"), 16);
+            return slip + "КОПИЯ КЛИЕНТА\r\n    \r\n" + cut + slip + "КОПИЯ КАССИРА\r\n    ";
         }
 
         static string Totals(List<string[]> ops)
