@@ -385,6 +385,10 @@ namespace Resto.Front.Api.SberbankPlugin
             {
                 throw;
             }
+            catch (PaymentActionCancelledException)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
                 PluginContext.Log.Error(ex.ToString());
