@@ -2,6 +2,7 @@
 // An HTTP JSON server on 127.0.0.1 only: every POST body is one Message, the reply is the same Message with
 // ErrorCode/ErrorDescription (and prices) filled. Usage: TruckServer.exe <port> [dataFile]; runs until Enter/Ctrl+C.
 // The plug-in's setting TruckServer must be http://127.0.0.1:<port>/. Tests: new DiscountServer().Start(port, file).
+// LastRequest(transactionId) gives the last request accepted for a transaction (e.g. its KKMInfo amounts).
 // Data file (default truck-data.json beside the exe), comments allowed:
 //   { "Cards": ["<card hash>", ...], "Products": { "<ProductIndex>": { "Rate": <percent>, "Limit": <max qty, optional> } } }
 // Money is in kopecks. State (prepared/paid/cancelled transactions by TransactionId) is kept in memory.
@@ -34,9 +35,9 @@ namespace TruckServer
         private HttpListener listener;
         private HashSet<string> cards;
         private JObject products;
-        // TransactionId -> "Prepared" / "Paid" / "Cancelled", and the last transaction seen for it.
+        // TransactionId -> "Prepared" / "Paid" / "Cancelled", and the last request accepted for it.
         private readonly Dictionary<string, string> states = new Dictionary<string, string>();
-        private readonly Dictionary<string, JObject> transactions = new Dictionary<string, JObject>();
+        private readonly Dictionary<string, JObject> requests = new Dictionary<string, JObject>();
 
         public void Start(int port, string dataFile = null)
         {
@@ -48,6 +49,15 @@ namespace TruckServer
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
             new Thread(Loop) { IsBackground = true }.Start();
+        }
+
+        /// <summary>
+        /// A copy of the last request accepted for the transaction (Method, Transaction with its KKMInfo amounts), or null.
+        /// </summary>
+        public JObject LastRequest(string transactionId)
+        {
+            lock (states)
+                return requests.TryGetValue(transactionId, out var m) ? (JObject)m.DeepClone() : null;
         }
 
         private void Loop()
@@ -104,7 +114,7 @@ namespace TruckServer
                     if (states[id] == "Paid")
                         return Error(m, 7, "Транзакция " + id + " уже оплачена");
                     states[id] = "Paid";
-                    transactions[id] = t;
+                    requests[id] = m;
                     return Error(m, 0, null);
                 case "PaymentCancelRequest":
                     if (id == null)
@@ -114,7 +124,7 @@ namespace TruckServer
                     if (states[id] == "Cancelled")
                         return Error(m, 9, "Оплата " + id + " уже отменена");
                     states[id] = "Cancelled";
-                    transactions[id] = t;
+                    requests[id] = m;
                     return Error(m, 0, null);
                 default:
                     return Error(m, 10, "Неизвестный метод " + m["Method"]);
@@ -176,7 +186,7 @@ namespace TruckServer
                 return Error(m, 4, "Не все товары продаются по программе");
             }
             states[id] = "Prepared";
-            transactions[id] = t;
+            requests[id] = m;
             return Error(m, 0, null);
         }
 
