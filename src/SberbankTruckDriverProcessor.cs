@@ -98,7 +98,7 @@ namespace Resto.Front.Api.SberbankPlugin
                 // order has no discount (ResultSum equals FullSum); otherwise ResultSum is passed
                 // unchanged.
                 var responce =
-                           TruckMethods.PaymentRequest(JsonConvert.DeserializeObject<Transaction>(PluginContext.Operations.TryGetOrderExternalDataByKey(order.Id, "truck")), sum, sumNotPaymentCard, sumPaymentNotSber, order.ResultSum == order.FullSum ? order.ResultSum - sum : order.ResultSum);
+                           TruckMethods.PaymentRequest(JsonConvert.DeserializeObject<Transaction>(PluginContext.Operations.TryGetOrderExternalDataByKey(order.Id, "truck")), sum, sumPaymentNotSber, sumNotPaymentCard, order.ResultSum == order.FullSum ? order.ResultSum - sum : order.ResultSum);
                 // Any non-zero error code fails the payment, and the processor's own description
                 // is shown to the cashier.
                 if (responce.ErrorCode != 0)
@@ -139,7 +139,7 @@ namespace Resto.Front.Api.SberbankPlugin
                 PluginContext.Log.InfoFormat("Производится возрат оплаты типом - дальнобойщки на сумму {0} руб. Заказ:{1}", sum, orderId);
                 // Uses the same sum split and the same discount rule for the last argument as Pay,
                 // so the return mirrors the payment.
-                var responce = TruckMethods.ReturnRequest(JsonConvert.DeserializeObject<Transaction>(PluginContext.Operations.TryGetOrderExternalDataByKey(orderId.Value, "truck")), sum, sumNotPaymentCard, sumPaymentNotSber, order.ResultSum == order.FullSum ? order.ResultSum - sum : order.ResultSum);
+                var responce = TruckMethods.ReturnRequest(JsonConvert.DeserializeObject<Transaction>(PluginContext.Operations.TryGetOrderExternalDataByKey(orderId.Value, "truck")), sum, sumPaymentNotSber, sumNotPaymentCard, order.ResultSum == order.FullSum ? order.ResultSum - sum : order.ResultSum);
                 if (responce.ErrorCode != 0)
                 {
                     throw new PaymentActionFailedException(responce.ErrorDescription);
