@@ -35,8 +35,16 @@ namespace Resto.Front.Api.SberbankPlugin.Tests
             Set("Discount", (int)DictountType.TruckDriver);
             card = host.AddPaymentType("Сбербанк", PaymentTypeKind.CreditCard, "Sberbank");
             truck = host.AddPaymentType("Дальнобойщики", PaymentTypeKind.CreditCard, "TruckDriver");
-            using (new SberbankPlugin())
+            try
             {
+                using (new SberbankPlugin())
+                {
+                }
+            }
+            catch
+            {
+                Dispose(); // xunit disposes no half-made test; the settings must not leak into others
+                throw;
             }
         }
 
