@@ -32,7 +32,6 @@ namespace Resto.Front.Api.StandIn
         public readonly List<string> Messages = new List<string>();
         public readonly List<XElement> Printed = new List<XElement>();
         public readonly List<string> ShutdownRequests = new List<string>();
-        public readonly List<string> Questions = new List<string>();
         public readonly List<Order> Orders = new List<Order>();
         public readonly List<PaymentType> PaymentTypes = new List<PaymentType>();
         public readonly List<DiscountType> DiscountTypes = new List<DiscountType>();
@@ -170,7 +169,6 @@ namespace Resto.Front.Api.StandIn
 
         public bool ShowYesNoPopup(string header, string text)
         {
-            Questions.Add(header + " " + text);
             Write("QUESTION " + header + " " + text + " -> " + YesNoAnswer);
             return YesNoAnswer;
         }
