@@ -38,8 +38,7 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
         private static winpcxLib.WinPCXCtrl InitPCX()
         {
             // The control is constructed directly from its interop class (no COM activation on
-            // Mono); the CLSID lookup below is no longer used to create it.
-            var classType = Type.GetTypeFromCLSID(new Guid("1DAE2161-9E2E-4C2E-AA58-E66A552DE8F5"));
+            // Mono).
             if (new winpcxLib.WinPCXCtrl() is winpcxLib.WinPCXCtrl pcx)
             {
                 pcx.ConnectionString = Properties.Settings.Default.ConnectionString;
