@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 using System.Xml.Linq;
 using Resto.Front.Api.Data.Print;
@@ -36,7 +37,7 @@ namespace Resto.Front.Api.SberbankPlugin
             PluginContext.Log.Info("BeforeFormatDocumentHandler");
             bool changed = false;
             // замена секции на выходе в чеке заказа
-            foreach (var element in arg.doc.Markup.Elements())
+            foreach (var element in arg.doc.Markup.Elements().ToList())
             {
                 // With order printing switched off in settings, every element is skipped, so null
                 // is always returned.
@@ -71,8 +72,8 @@ namespace Resto.Front.Api.SberbankPlugin
                 }
 
                 var xpaymentelement = SberbankPlugin.Slips[guid];
-                // Replacing the element while iterating Elements() is allowed because LINQ to XML
-                // enumerates lazily and keeps the next sibling.
+                // The loop walks a copy of Elements(), so replacing this element does not end it and
+                // every matching section is replaced.
                 element.ReplaceWith(xpaymentelement);
                 changed = true;
             }

@@ -96,6 +96,10 @@ namespace Resto.Front.Api.SberbankPlugin.Tests
                 Assert.Equal("<doc><left>Заказ</left><doc><left>СЛИП</left></doc><left>Итого</left></doc>", print(section + "<left>Итого</left>"));
                 var others = "<section name=\"other\" data=\"" + order + "\" /><section name=\"bank_slip\" data=\"" + Guid.NewGuid() + "\" /><section name=\"bank_slip\" />";
                 Assert.Equal("<doc><left>Заказ</left>" + others + "</doc>", print(others));
+                var second = Guid.NewGuid();
+                SberbankPlugin.Slips[second] = new XElement("doc", new XElement("left", "СЛИП 2"));
+                Assert.Equal("<doc><left>Заказ</left><doc><left>СЛИП</left></doc><doc><left>СЛИП 2</left></doc></doc>",
+                    print(section + "<section name=\"bank_slip\" data=\"" + second + "\" />"));
             }
         }
     }
