@@ -42,8 +42,8 @@ namespace Resto.Front.Api.SberbankPlugin
             // keeps increasing across both.
             List<Item> items = new List<Item>();
             int i = 0;
-            // A non-product item becomes null after the as-cast, and reading Deleted on it throws.
-            foreach (var product in order.Items.Select(a => a as IOrderProductItem).Where(a => !a.Deleted))
+            // Only product items are taken; other items (a compound item, say) are skipped.
+            foreach (var product in order.Items.OfType<IOrderProductItem>().Where(a => !a.Deleted))
             {
                 // Money is in hundredths: price 12.345 gives 1234, because the int cast truncates.
                 Item ti = new Item
@@ -100,7 +100,7 @@ namespace Resto.Front.Api.SberbankPlugin
         {
             List<ChequeItem> items = new List<ChequeItem>();
             int i = 0;
-            foreach (var product in order.Items.Select(a => a as IOrderProductItem).Where(a => !a.Deleted))
+            foreach (var product in order.Items.OfType<IOrderProductItem>().Where(a => !a.Deleted))
             {
                 ChequeItem ci = new ChequeItem
                 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.SberbankPlugin.Properties;
 using Resto.Front.Api.SberbankPlugin.SberbankProcessing;
 using Resto.Front.Api.StandIn;
@@ -29,6 +30,12 @@ namespace Resto.Front.Api.SberbankPlugin.Tests
             var config = Path.Combine(Root, "pinpad.cfg");
             File.WriteAllText(config, $"Card={card}\nCardType={cardType}\nHash={hash}\nOwnCard={ownCard}\nMode={mode}\n");
             Environment.SetEnvironmentVariable("SBRFSRV_CONFIG", config);
+        }
+
+        /// <summary>An order item that is no product item (a compound item, say).</summary>
+        protected sealed class CompoundItem : IOrderItem
+        {
+            public bool Deleted => false;
         }
 
         protected void Set(string name, object value)

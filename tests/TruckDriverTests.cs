@@ -77,6 +77,7 @@ namespace Resto.Front.Api.SberbankPlugin.Tests
         {
             Assert.Same(truck, SberbankPlugin.TruckDriverPaymentSystem);
             var order = Order(11, new OrderItem("101", "Дизель", 50m, 2), new OrderItem("205", "Масло", 10m));
+            order.Items.Add(new CompoundItem());
 
             Added(order, "DRIVER-1");
 
