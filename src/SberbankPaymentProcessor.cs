@@ -76,7 +76,7 @@ namespace Resto.Front.Api.SberbankPlugin
                     if (isSberbank)
                     {
                         PluginContext.Log.Info("Карта сбербанка, можно проверить СПАСИБО");
-                        PluginContext.Log.InfoFormat("Card: {0}. Hash: {1}", result.ClientCard, result.Hash);
+                        PluginContext.Log.InfoFormat("Card: {0}", "******" + (result.ClientCard == null || result.ClientCard.Length < 6 ? "" : result.ClientCard.Substring(6)));
                         PluginContext.Log.Info("Запоминаем карту для начисления бонусов");
                         // The bonus item is added only once per order; a repeated attempt keeps
                         // the first card and hash.
@@ -290,7 +290,7 @@ namespace Resto.Front.Api.SberbankPlugin
                     if (isSberbank)
                     {
                         PluginContext.Log.Info("Карта сбербанка, можно проверить СПАСИБО");
-                        PluginContext.Log.InfoFormat("Card: {0}. Hash: {1}", result.ClientCard, result.Hash);
+                        PluginContext.Log.InfoFormat("Card: {0}", "******" + (result.ClientCard == null || result.ClientCard.Length < 6 ? "" : result.ClientCard.Substring(6)));
                         PluginContext.Log.Info("Запоминаем карту для начисления бонусов");
                         if (StorageManager.Instance.TryGetBonusItemById(order.Id) == null)
                             StorageManager.Instance.AddBonusItem(order.Id, result.ClientCard, result.Hash, "");
@@ -397,8 +397,9 @@ namespace Resto.Front.Api.SberbankPlugin
         }
 
         /// <summary>
-        /// Errors are logged and swallowed, including the failure thrown below; callers cannot tell
-        /// whether the void worked and always go on to rethrow their own error.
+        /// Errors are logged and swallowed, including the failure thrown below; a void the terminal
+        /// refuses leaves the operation in force, so the cashier is told. Callers always go on to
+        /// rethrow their own error.
         /// </summary>
         public void Void(IReceiptPrinter printer, decimal amount, string RRN)
         {
@@ -419,6 +420,7 @@ namespace Resto.Front.Api.SberbankPlugin
                 }
                 else
                 {
+                    PluginContext.Operations.AddErrorMessage(string.Format("{0}. RRN: {1}. Сумма: {2} руб. Код ошибки: {3}", result.ErrorMessage, RRN, amount, result.ErrorCode), "Sberbank");
                     throw new PaymentActionFailedException(String.Format(Resources.ErrorString, result.ErrorCode, result.ErrorMessage));
                 }
             }

@@ -3,9 +3,11 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using Resto.Front.Api.Data.Cheques;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.SberbankPlugin.SberbankProcessing;
 using Resto.Front.Api.StandIn;
+using Resto.Front.Api.UI;
 using Xunit;
 
 namespace Resto.Front.Api.SberbankPlugin.Tests
@@ -113,6 +115,37 @@ namespace Resto.Front.Api.SberbankPlugin.Tests
             Pay(other, 5m);
             Assert.Single(host.Printed);
             Assert.False(SberbankPlugin.Slips.ContainsKey(other.Id));
+        }
+
+        /// <summary>A printer that jams on every slip, after what <c>meanwhile</c> does.</summary>
+        private sealed class JammedPrinter : IReceiptPrinter
+        {
+            private readonly Action meanwhile;
+            public JammedPrinter(Action meanwhile) => this.meanwhile = meanwhile;
+
+            public void Print(ReceiptSlip slip)
+            {
+                meanwhile();
+                throw new InvalidOperationException("Нет бумаги");
+            }
+        }
+
+        [Fact]
+        public void SlipFailureVoidsTheChargeAndAVoidRefusedIsShownToTheCashier()
+        {
+            Terminal();
+            var order = NewOrder(60m);
+            Func<Action, string> pay = meanwhile => Assert.Throws<PaymentActionFailedException>(() =>
+                processor.Pay(60m, order, Guid.Empty, Guid.NewGuid(), bar, new User(), host, new JammedPrinter(meanwhile), host, ctx)).Message;
+
+            Assert.Equal("Оплата не проведена", pay(() => { }));
+            Assert.Equal("1", Journal().Single()[6]);
+            Assert.Empty(host.Messages);
+
+            Assert.Equal("Оплата не проведена", pay(() => Sberbank.Sverka()));
+            var op = Journal().Last();
+            Assert.Equal("0", op[6]);
+            Assert.Equal("Error [Sberbank] Ошибка при отмене операции. RRN: " + op[1] + ". Сумма: 60 руб. Код ошибки: 7", host.Messages.Single());
         }
 
         [Fact]
