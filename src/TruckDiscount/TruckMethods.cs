@@ -46,8 +46,11 @@ namespace Resto.Front.Api.SberbankPlugin.TruckDiscount
                                                              NullValueHandling = NullValueHandling.Ignore
                                                          });
             PluginContext.Log.Info(s);
-            var client = new WebClient();
-            var resultString = client.UploadString(Settings.Default.TruckServer, s);
+            string resultString;
+            using (var client = new WebClient())
+            {
+                resultString = client.UploadString(Settings.Default.TruckServer, s);
+            }
 
             PluginContext.Log.Info(resultString);
 
