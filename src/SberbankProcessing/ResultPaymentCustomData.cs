@@ -93,8 +93,8 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
                 TerminalNumber = result.TerminalNumber;
                 AuthCode = result.AuthCode;
                 // The BIN is the first six characters of Card, for example "4276123412341234"
-                // gives "427612". A null Card, or one shorter than six characters, throws.
-                Bin = result.Card.Substring(0,6);
+                // gives "427612". A null Card, or one shorter than six characters, has no BIN.
+                Bin = result.Card?.Length >= 6 ? result.Card.Substring(0,6) : null;
             }
             // Ts is the local time when this object is built, not the terminal's time, for example
             // "2024-03-05T14:07:09", with no zone offset.
