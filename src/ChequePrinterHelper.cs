@@ -82,10 +82,11 @@ namespace Resto.Front.Api.SberbankPlugin
                 // считаем на сколько можно начислить (из оплаты наличными)
                 var result = order.ResultSum;
 
-                // Non-card payments, less the stored card and bonus sums. Example: 300 cash, card
-                // 500, bonus 100 gives other = 300 - 100 - 500 = -300.
-                otherSum = order.Payments.Where(a => a.Type.Kind != PaymentTypeKind.Card).Sum(a => a.Sum) - bonusSum - cardSum;
-                // With the same numbers and ResultSum 900: cash = 900 - 500 - 100 - (-300) = 600.
+                // Card payments (the bank's card and the points among them), less the stored card and
+                // bonus sums: what other cards paid. Example: 300 cash, card 500, bonus 100 gives
+                // other = 600 - 100 - 500 = 0.
+                otherSum = order.Payments.Where(a => a.Type.Kind == PaymentTypeKind.Card).Sum(a => a.Sum) - bonusSum - cardSum;
+                // With the same numbers and ResultSum 900: cash = 900 - 500 - 100 - 0 = 300.
                 cashSum = result - cardSum - bonusSum - otherSum;
 
                 // A stored receipt id is reused on retry so the processing side sees the same

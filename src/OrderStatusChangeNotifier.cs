@@ -100,7 +100,7 @@ namespace Resto.Front.Api.SberbankPlugin
 
                 // Same split as the accrual, so the refund sends the same cash/other sums that
                 // were accrued.
-                var otherSum = order.Payments.Where(a => a.Type.Kind != Resto.Front.Api.Data.Payments.PaymentTypeKind.Card).Sum(a => a.Sum) - cardSum - bonusSum;
+                var otherSum = order.Payments.Where(a => a.Type.Kind == Resto.Front.Api.Data.Payments.PaymentTypeKind.Card).Sum(a => a.Sum) - cardSum - bonusSum;
 
                 // считаем на сколько можно начислить
                 var result = order.ResultSum;

@@ -88,7 +88,7 @@ namespace Resto.Front.Api.SberbankPlugin
                 if (info.OwnCard == "1")
                 {
                     PluginContext.Log.Info("Карта сбербанка, можно проверить СПАСИБО, " + orderId.ToString());
-                    PluginContext.Log.InfoFormat("Card: {0}. Hash: {1}", info.ClientCard, info.Hash);
+                    PluginContext.Log.InfoFormat("Card: {0}", "******" + (info.ClientCard == null || info.ClientCard.Length < 6 ? "" : info.ClientCard.Substring(6)));
                     PluginContext.Log.Info("Запоминаем карту для начисления бонусов");
                     if (StorageManager.Instance.TryGetBonusItemById(orderId) == null)
                     {
@@ -107,7 +107,7 @@ namespace Resto.Front.Api.SberbankPlugin
                         var client_card = "******" + info.ClientCard.Substring(6);
 
                         var request_id = System.Guid.NewGuid().ToString();
-                        PluginContext.Log.InfoFormat("Карта:{0}, Хеш:{1}, ID:{2}", client_card, info.Hash, request_id);
+                        PluginContext.Log.InfoFormat("Карта:{0}, ID:{1}", client_card, request_id);
 
                         var check = Methods.GetCheque(inf).ToList();
                         foreach (var chequeItem in check)
@@ -252,18 +252,18 @@ namespace Resto.Front.Api.SberbankPlugin
                     // изменяем сумму платежа в рамках разрешенной суммы 
                     operationService.ChangePaymentItemSum(result.max_sum, result.min_sum,
                         result.max_sum,
-                        paymentItem, order, operationService.AuthenticateByPin("<service-pin>"));
+                        paymentItem, order, operationService.GetCredentials());
                 }
                 else
                 {
-                    operationService.DeletePaymentItem(paymentItem, order, operationService.AuthenticateByPin("<service-pin>"));
+                    operationService.DeletePaymentItem(paymentItem, order, operationService.GetCredentials());
                 }
 
             }
             catch (Exception e)
             {
                 PluginContext.Log.Info(e.Message);
-                operationService.DeletePaymentItem(paymentItem, order, operationService.AuthenticateByPin("<service-pin>"));
+                operationService.DeletePaymentItem(paymentItem, order, operationService.GetCredentials());
                 return;
             }
             finally
@@ -346,6 +346,10 @@ namespace Resto.Front.Api.SberbankPlugin
                         res.ErrorCode, res.ErrorMessage);
                     throw new PaymentActionFailedException(string.Format("Код ошибки:{0}. Описание:{1}", res.ErrorCode, res.ErrorMessage));
                 }
+            }
+            catch (PaymentActionCancelledException)
+            {
+                throw;
             }
             catch (Exception ex)
             {

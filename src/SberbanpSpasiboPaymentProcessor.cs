@@ -105,7 +105,7 @@ namespace Resto.Front.Api.SberbankPlugin
                 {
                     PluginContext.Log.Info("Карта сбербанка, можно проверить СПАСИБО, " + orderId.ToString());
 
-                    PluginContext.Log.InfoFormat("Card: {0}. Hash: {1}", infoRes.ClientCard, infoRes.Hash);
+                    PluginContext.Log.InfoFormat("Card: {0}", "******" + (infoRes.ClientCard == null || infoRes.ClientCard.Length < 6 ? "" : infoRes.ClientCard.Substring(6)));
 
                     PluginContext.Log.Info("Запоминаем карту для начисления бонусов");
 
@@ -128,7 +128,7 @@ namespace Resto.Front.Api.SberbankPlugin
                         var Card = "******" + infoRes.ClientCard.Substring(6);
                         var ID = Guid.NewGuid().ToString();
 
-                        PluginContext.Log.InfoFormat("Карта:{0}, Хеш:{1}, ID:{2}", Card, infoRes.Hash, ID);
+                        PluginContext.Log.InfoFormat("Карта:{0}, ID:{1}", Card, ID);
 
                         var Cheque = Methods.GetCheque(order).ToList();
 
@@ -321,20 +321,19 @@ namespace Resto.Front.Api.SberbankPlugin
                 // removes the payment so the guest can earn points instead.
                 if (viewManager.ShowYesNoPopup(string.Format("Доступно для списания {0} бонусов", PSX.max_sum), "Если вы хотите оплатить бонусами, нажмите - \"Да\". Для начисления бонусов нажмите - \"Нет\""))
                 {
-                    // The change is authorized with a fixed PIN rather than the cashier's own
-                    // rights.
+                    // The change is authorized with the cashier's own rights.
                     operationService.ChangePaymentItemSum(PSX.max_sum, PSX.min_sum, PSX.max_sum, paymentItem, order,
-                        operationService.AuthenticateByPin("0000"));
+                        operationService.GetCredentials());
                 }
                 else
                 {
-                    operationService.DeletePaymentItem(paymentItem, order, operationService.AuthenticateByPin("0000"));
+                    operationService.DeletePaymentItem(paymentItem, order, operationService.GetCredentials());
                 }
             }
             catch (Exception exc)
             {
                 PluginContext.Log.Info(exc.Message);
-                operationService.DeletePaymentItem(paymentItem, order, operationService.AuthenticateByPin("0000"));
+                operationService.DeletePaymentItem(paymentItem, order, operationService.GetCredentials());
             }
             finally
             {

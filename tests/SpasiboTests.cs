@@ -40,6 +40,9 @@ namespace Resto.Front.Api.SberbankPlugin.Tests
         private static void FreshControl() =>
             typeof(APIPCX).GetField("_pcx", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 
+        private static winpcxLib.WinPCXCtrl Control() =>
+            (winpcxLib.WinPCXCtrl)typeof(APIPCX).GetField("_pcx", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
         /// <summary>Writes the ledger; no lines = no ledger file (offline).</summary>
         private static void Ledger(params string[] lines)
         {
@@ -80,11 +83,13 @@ namespace Resto.Front.Api.SberbankPlugin.Tests
             Assert.Equal(("******0012345678", Hash, 300m, 0m), (data.card, data.hash, data.max_sum, data.min_sum));
             Assert.False(string.IsNullOrEmpty(data.receipt));
             Assert.Equal(Hash, Record(order).Hash);
+            Assert.DoesNotContain(host.Log, l => l.Contains("4276380012345678") || l.Contains(Hash));
 
             var item = host.AddPayment(order, host.AddPaymentType("Спасибо", PaymentTypeKind.Cash, "SberbankSpasibo"), 1m);
             host.YesNoAnswer = true;
             spasibo.OnPaymentAdded(order, item, user, host, host, host, context);
             Assert.Equal(300m, item.Sum);
+            Assert.Same(host.Cashier, host.Editors.Single());
 
             Pay(item.Sum, order, context);
             Assert.Equal("20000", Points());
@@ -161,7 +166,7 @@ namespace Resto.Front.Api.SberbankPlugin.Tests
         }
 
         [Fact]
-        public void ReturnsDoNothingWithoutRecordAndRefuseWithoutOrder()
+        public void ReturnsDoNothingWithoutRecordAndRefuseWithoutOrderOrKnownTransaction()
         {
             var order = NewOrder(300m);
             var context = new PaymentDataContext { RollbackData = "1-000001" };
@@ -174,6 +179,11 @@ namespace Resto.Front.Api.SberbankPlugin.Tests
             Assert.Equal("Невозможно произвести возврат бонусов, не найден заказ", e.Message);
             e = Assert.Throws<PaymentActionFailedException>(() => spasibo.ReturnPaymentWithoutOrder(300m, Guid.Empty, null, user, host, host));
             Assert.Equal("Невозможно произвести возврат бонусов, не найден заказ", e.Message);
+
+            Ledger("C;" + Hash + ";100;A");
+            StorageManager.Instance.AddBonusItem(order.Id, "******0012345678", Hash, "");
+            e = Assert.Throws<PaymentActionFailedException>(() => Return(300m, order.Id, context));
+            Assert.Equal("Код ошибки:6. Описание:Транзакция не найдена", e.Message);
         }
 
         /// <summary>The button on a plug-in after its refused start; its dispose closes the control.</summary>
@@ -220,21 +230,25 @@ namespace Resto.Front.Api.SberbankPlugin.Tests
         {
             Ledger("C;" + Hash + ";100;A");
             Assert.True(APIPCX.GetBalance("r1", "1", "******0012345678", Hash).Success);
+            var control = Control();
 
             Set("UseSpasibo", false);
             new SberbankPlugin().Dispose();
-            Assert.True(APIPCX.GetBalance("r1", "1", "******0012345678", Hash).Success);
+            Assert.Same(control, Control());
 
             Set("UseSpasibo", true);
             new SberbankPlugin().Dispose();
-            Assert.Equal("Компонент не инициализирован", APIPCX.GetBalance("r1", "1", "******0012345678", Hash).ErrorMessage);
+            Assert.Null(Control());
+            Assert.Equal(3, control.GetInfo_V1(new winpcxLib.InfoRequest(), new winpcxLib.AuthResponse()));
+            Assert.True(APIPCX.GetBalance("r1", "1", "******0012345678", Hash).Success);
         }
 
-        /// <summary>An order of 1000 paid 200 in points, 500 by the bank's card, 300 in cash.</summary>
+        /// <summary>An order of 1000 (and a compound item) paid 200 in points, 500 by the bank's card, 300 in cash.</summary>
         private Order SplitOrder()
         {
             var order = NewOrder(1000m);
-            host.AddPayment(order, host.AddPaymentType("Спасибо", PaymentTypeKind.Cash, "SberbankSpasibo"), 200m);
+            order.Items.Add(new CompoundItem());
+            host.AddPayment(order, host.AddPaymentType("Спасибо", PaymentTypeKind.Card, "SberbankSpasibo"), 200m);
             host.AddPayment(order, host.AddPaymentType("Сбербанк", PaymentTypeKind.Card), 500m);
             host.AddPayment(order, host.AddPaymentType("Наличные", PaymentTypeKind.Cash), 300m);
             StorageManager.Instance.AddBonusItem(order.Id, "4276380012345678", Hash, "");

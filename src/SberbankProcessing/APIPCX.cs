@@ -424,9 +424,8 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
                 }
                 
                 ret = PCX.Refund_V1(refundRequest, refundResponse, 0);
-                // Read before the return code is checked; if the response carries no transaction
-                // this throws and the outer catch rethrows it.
-                var refTrId = refundResponse.Transaction.ID;
+                // Read before the return code is checked; a response with no transaction gives "".
+                var refTrId = refundResponse?.Transaction?.ID ?? "";
                 var exts = "";
                 // Reading extensions is best effort: any failure is appended to the text as the
                 // exception string rather than ending the refund.
@@ -460,7 +459,11 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
         public static void Close()
         {
             PluginContext.Log.Info("Disposing");
-            ((winpcxLib.IWinPCXCtrl)PCX).Finalize(); //Как оказалось деструктор объекта "спасибо" - компонентом не поддерживается
+            if (_pcx != null)
+            {
+                ((winpcxLib.IWinPCXCtrl)_pcx).Finalize(); //Как оказалось деструктор объекта "спасибо" - компонентом не поддерживается
+                _pcx = null;
+            }
         }
     }
 }

@@ -54,6 +54,7 @@ namespace Resto.Front.Api
         IReadOnlyList<IDiscountType> GetDiscountTypes();
         IReadOnlyList<IPointOfSale> GetHostTerminalPointsOfSale();
         ICredentials AuthenticateByPin(string pin);
+        ICredentials GetCredentials();
         string TryGetOrderExternalDataByKey(Guid orderId, string key);
         IEditSession CreateEditSession();
         void SubmitChanges(ICredentials credentials, IEditSession session);

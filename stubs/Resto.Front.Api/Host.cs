@@ -45,6 +45,12 @@ namespace Resto.Front.Api.StandIn
         private readonly string dataPath;
         private readonly TextWriter echo;
 
+        /// <summary>The cashier signed in at the front; GetCredentials gives this user's rights.</summary>
+        public readonly User Cashier = new User();
+
+        /// <summary>Whose rights each submitted edit was made with (null: a PIN of no user known here).</summary>
+        public readonly List<IUser> Editors = new List<IUser>();
+
         /// <summary>The answer that the cashier gives to every yes/no question.</summary>
         public bool YesNoAnswer { get; set; }
 
@@ -123,6 +129,7 @@ namespace Resto.Front.Api.StandIn
         public IReadOnlyList<IDiscountType> GetDiscountTypes() => DiscountTypes;
         public IReadOnlyList<IPointOfSale> GetHostTerminalPointsOfSale() => PointsOfSale;
         public ICredentials AuthenticateByPin(string pin) => new Credentials();
+        public ICredentials GetCredentials() => new Credentials { User = Cashier };
 
         public string TryGetOrderExternalDataByKey(Guid orderId, string key)
         {
@@ -134,6 +141,7 @@ namespace Resto.Front.Api.StandIn
         public void SubmitChanges(ICredentials credentials, IEditSession session)
         {
             var changes = ((EditSession)session).Changes;
+            Editors.Add(((Credentials)credentials).User);
             changes.ForEach(change => change());
             changes.Clear();
         }
@@ -242,6 +250,7 @@ namespace Resto.Front.Api.StandIn
 
         private sealed class Credentials : ICredentials
         {
+            public IUser User;
         }
 
         private sealed class EditSession : IEditSession

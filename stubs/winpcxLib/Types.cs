@@ -84,7 +84,7 @@ namespace winpcxLib
         public string OrigTerminal { get; set; }
     }
 
-    // A reversal request (Reverse_V2) and a response's transaction.
+    // A reversal request (Reverse_V2) and a response's transaction (a refused request gets none).
     public class winpcxTransaction
     {
         public string ID { get; set; } = "";
@@ -98,7 +98,7 @@ namespace winpcxLib
 
     public class winpcxAuthResponseData
     {
-        public winpcxTransaction Transaction { get; } = new winpcxTransaction();
+        public winpcxTransaction Transaction { get; internal set; }
         public string ChequeMessage { get; set; } = "";
         public Extensions Extensions { get; } = new Extensions();
     }

@@ -15,7 +15,9 @@
 // P items debit points. Refund_V1 of OrigID gives back up to its P items of the points the
 // original debited and takes back up to 0.5% of its C+I+K of what it accrued (of what is left,
 // maybe 0). Reverse_V2 undoes what is left of transaction ID. Transactions are found by ID,
-// terminal and card. Codes: 0 ok, the others in Messages below. Messages: lines joined by "\r\n".
+// terminal and card. A negative payment item amount is bad request data (8). Codes: 0 ok, the
+// others in Messages below; a refused request's response has no Transaction. Messages: lines
+// joined by "\r\n".
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -118,7 +120,7 @@ namespace winpcxLib
                 if (!Open())
                 {
                     if (debit > 0) return 2;
-                    response.Transaction.ID = "OFF-" + Guid.NewGuid().ToString("N");
+                    response.Transaction = new winpcxTransaction { ID = "OFF-" + Guid.NewGuid().ToString("N") };
                     response.ChequeMessage = Message(request.Extensions, Messages[1], "К начислению: " + Rub(credit), "Транзакция: " + response.Transaction.ID);
                     return 1;
                 }
@@ -131,7 +133,7 @@ namespace winpcxLib
                 var id = NewId();
                 Put(new[] { "T", id, card[1], Terminal, debit.ToString(), credit.ToString(), "0", "0", "", "A" });
                 Save();
-                response.Transaction.ID = id;
+                response.Transaction = new winpcxTransaction { ID = id };
                 response.ChequeMessage = Message(request.Extensions, "Списано: " + Rub(debit), "Начислено: " + Rub(credit),
                     "Баланс: " + Rub(N(card[2])), "Транзакция: " + id);
                 return 0;
@@ -146,7 +148,7 @@ namespace winpcxLib
                 long take = Accrual(request);
                 if (!Open())
                 {
-                    response.Transaction.ID = "OFF-" + Guid.NewGuid().ToString("N");
+                    response.Transaction = new winpcxTransaction { ID = "OFF-" + Guid.NewGuid().ToString("N") };
                     response.Extensions.Add("ORIG_ID", request.OrigID);
                     response.ChequeMessage = Message(request.Extensions, Messages[1], "Транзакция: " + response.Transaction.ID);
                     return 1;
@@ -167,7 +169,7 @@ namespace winpcxLib
                 var id = NewId();
                 Put(new[] { "T", id, card[1], Terminal, take.ToString(), back.ToString(), "0", "0", orig[1], "A" });
                 Save();
-                response.Transaction.ID = id;
+                response.Transaction = new winpcxTransaction { ID = id };
                 response.Extensions.Add("POINTS_RETURNED", back.ToString());
                 response.Extensions.Add("POINTS_TAKEN_BACK", take.ToString());
                 response.Extensions.Add("BALANCE", card[2]);
@@ -221,7 +223,7 @@ namespace winpcxLib
         }
 
         static long Sum(winpcxAuthRequestData request, params string[] means) =>
-            request.Payment.Items.Where(p => means.Contains(p.PayMeans)).Sum(p => N(p.Amount));
+            request.Payment.Items.Where(p => means.Contains(p.PayMeans)).Sum(p => N(p.Amount) < 0 ? throw new FormatException() : N(p.Amount));
 
         static long Accrual(winpcxAuthRequestData request) => Math.Max(0, Sum(request, "C", "I", "K")) * RatePerMille / 1000;
 
