@@ -127,6 +127,15 @@ namespace Resto.Front.Api.SberbankPlugin
             return items.ToArray();
         }
 
+        /// <summary>
+        /// The card with its first six characters masked; a null card, or one shorter than six
+        /// characters, gives the mask alone.
+        /// </summary>
+        public static string MaskCard(string card)
+        {
+            return "******" + (card == null || card.Length < 6 ? "" : card.Substring(6));
+        }
+
         private static IEnumerable<XElement> GetChequeAndPagecut(string text, int number, int count)
         {
             // Because RemoveEmptyEntries drops empty lines, only lines of whitespace reach the np

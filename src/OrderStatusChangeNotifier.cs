@@ -113,7 +113,7 @@ namespace Resto.Front.Api.SberbankPlugin
                 var cheque = Methods.GetCheque(order).ToList();
 
                 // Here a null card is handled too; the refund call still gets the unmasked card.
-                var maskedCard = "******" + (bonusItem.Card == null || bonusItem.Card.Length < 6 ? "" : bonusItem.Card.Substring(6));
+                var maskedCard = Methods.MaskCard(bonusItem.Card);
                 PluginContext.Log.InfoFormat("ReturnPoints('{0}','{1}','{2}','{3}',{4},{5}, {6}, {7})", cashSum, cardSum, bonusSum, 0, bonusItem.TransactionId, order.Number, maskedCard, bonusItem.Hash);
                 PluginContext.Log.InfoFormat("Айди транзакции возврата списания бонусов: " + bonusItem.Receipt);
                 // A null receipt does not equal "" and is passed to the refund as it is.

@@ -76,7 +76,7 @@ namespace Resto.Front.Api.SberbankPlugin
                     if (isSberbank)
                     {
                         PluginContext.Log.Info("Карта сбербанка, можно проверить СПАСИБО");
-                        PluginContext.Log.InfoFormat("Card: {0}", "******" + (result.ClientCard == null || result.ClientCard.Length < 6 ? "" : result.ClientCard.Substring(6)));
+                        PluginContext.Log.InfoFormat("Card: {0}", Methods.MaskCard(result.ClientCard));
                         PluginContext.Log.Info("Запоминаем карту для начисления бонусов");
                         // The bonus item is added only once per order; a repeated attempt keeps
                         // the first card and hash.
@@ -290,7 +290,7 @@ namespace Resto.Front.Api.SberbankPlugin
                     if (isSberbank)
                     {
                         PluginContext.Log.Info("Карта сбербанка, можно проверить СПАСИБО");
-                        PluginContext.Log.InfoFormat("Card: {0}", "******" + (result.ClientCard == null || result.ClientCard.Length < 6 ? "" : result.ClientCard.Substring(6)));
+                        PluginContext.Log.InfoFormat("Card: {0}", Methods.MaskCard(result.ClientCard));
                         PluginContext.Log.Info("Запоминаем карту для начисления бонусов");
                         if (StorageManager.Instance.TryGetBonusItemById(order.Id) == null)
                             StorageManager.Instance.AddBonusItem(order.Id, result.ClientCard, result.Hash, "");

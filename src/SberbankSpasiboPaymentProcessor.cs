@@ -88,7 +88,7 @@ namespace Resto.Front.Api.SberbankPlugin
                 if (info.OwnCard == "1")
                 {
                     PluginContext.Log.Info("Карта сбербанка, можно проверить СПАСИБО, " + orderId.ToString());
-                    PluginContext.Log.InfoFormat("Card: {0}", "******" + (info.ClientCard == null || info.ClientCard.Length < 6 ? "" : info.ClientCard.Substring(6)));
+                    PluginContext.Log.InfoFormat("Card: {0}", Methods.MaskCard(info.ClientCard));
                     PluginContext.Log.Info("Запоминаем карту для начисления бонусов");
                     if (StorageManager.Instance.TryGetBonusItemById(orderId) == null)
                     {

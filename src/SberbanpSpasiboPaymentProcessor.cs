@@ -105,7 +105,7 @@ namespace Resto.Front.Api.SberbankPlugin
                 {
                     PluginContext.Log.Info("Карта сбербанка, можно проверить СПАСИБО, " + orderId.ToString());
 
-                    PluginContext.Log.InfoFormat("Card: {0}", "******" + (infoRes.ClientCard == null || infoRes.ClientCard.Length < 6 ? "" : infoRes.ClientCard.Substring(6)));
+                    PluginContext.Log.InfoFormat("Card: {0}", Methods.MaskCard(infoRes.ClientCard));
 
                     PluginContext.Log.Info("Запоминаем карту для начисления бонусов");
 
