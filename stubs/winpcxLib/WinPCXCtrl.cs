@@ -223,7 +223,7 @@ namespace winpcxLib
         }
 
         static long Sum(winpcxAuthRequestData request, params string[] means) =>
-            request.Payment.Items.Where(p => means.Contains(p.PayMeans)).Sum(p => N(p.Amount) < 0 ? throw new FormatException() : N(p.Amount));
+            request.Payment.Items.Where(p => means.Contains(p.PayMeans)).Select(p => N(p.Amount)).Sum(n => n < 0 ? throw new FormatException() : n);
 
         static long Accrual(winpcxAuthRequestData request) => Math.Max(0, Sum(request, "C", "I", "K")) * RatePerMille / 1000;
 
