@@ -125,20 +125,20 @@ namespace Resto.Front.Api.SberbankPlugin
                 {
                     PluginContext.Log.InfoFormat("Card is {0} CardType is {1}", result.Card, result.CardType);
 
-                    // Zero or less turns discounts off; any other value is cast to DictountType,
+                    // Zero or less turns discounts off; any other value is cast to DiscountType,
                     // and a value with no matching case leaves the action at None.
                     if (Settings.Default.Discount > 0)
                     {
-                        DictountType dictountType = (DictountType)Settings.Default.Discount;
+                        DiscountType discountType = (DiscountType)Settings.Default.Discount;
                         var discountAction = DiscountAction.None;
 
-                        switch (dictountType)
+                        switch (discountType)
                         {
-                            case DictountType.CardType:
+                            case DiscountType.CardType:
                                 if (result.CardType == Settings.Default.CardType)
                                     discountAction = DiscountAction.UseDiscount;
                                 break;
-                            case DictountType.Pattern:
+                            case DiscountType.Pattern:
                                 // The pattern is taken from settings on every call; an invalid
                                 // pattern throws, and the catch below turns it into an error
                                 // message rather than a failed payment.
@@ -148,7 +148,7 @@ namespace Resto.Front.Api.SberbankPlugin
                                     discountAction = DiscountAction.UseDiscount;
                                 }
                                 break;
-                            case DictountType.Bin:
+                            case DiscountType.Bin:
                                 // The first matching prefix is enough; the inner break leaves only
                                 // the foreach, and the break after it leaves the switch.
                                 foreach (var bins in SberbankPlugin.Bins)
@@ -160,7 +160,7 @@ namespace Resto.Front.Api.SberbankPlugin
                                     }
                                 }
                                 break;
-                            case DictountType.TruckDriver:
+                            case DiscountType.TruckDriver:
                                 // The truck programme applies only when the client check returns
                                 // error code 0; otherwise no discount and no external data are
                                 // set.

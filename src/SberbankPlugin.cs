@@ -77,24 +77,24 @@ namespace Resto.Front.Api.SberbankPlugin
 
       // Only one loyalty mode is active at a time; only the TruckDriver mode registers the extra
       // payment system.
-      switch ((SberbankProcessing.DictountType)Properties.Settings.Default.Discount)
+      switch ((SberbankProcessing.DiscountType)Properties.Settings.Default.Discount)
       {
-        case SberbankProcessing.DictountType.None:
+        case SberbankProcessing.DiscountType.None:
           {
             PluginContext.Log.Info("Системы лояльности не настроены");
             break;
           }
-        case SberbankProcessing.DictountType.CardType:
+        case SberbankProcessing.DiscountType.CardType:
           {
             PluginContext.Log.Info("Лояльность по Card Type");
             break;
           }
-        case SberbankProcessing.DictountType.Pattern:
+        case SberbankProcessing.DiscountType.Pattern:
           {
             PluginContext.Log.Info("Лояльности по паттерну");
             break;
           }
-        case SberbankProcessing.DictountType.Bin:
+        case SberbankProcessing.DiscountType.Bin:
           {
             PluginContext.Log.Info("Лояльность по бинам");
             if (File.Exists(Properties.Settings.Default.BinFilePath))
@@ -118,7 +118,7 @@ namespace Resto.Front.Api.SberbankPlugin
 
             break;
           }
-        case SberbankProcessing.DictountType.TruckDriver:
+        case SberbankProcessing.DiscountType.TruckDriver:
           {
             PluginContext.Log.Info("Лояльность Дальнобойщики");
             paymentSystem3 = new SberbankTruckDriverProcessor();

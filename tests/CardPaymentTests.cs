@@ -153,10 +153,10 @@ namespace Resto.Front.Api.SberbankPlugin.Tests
         {
             Terminal("interrupt", cardType: "2");
             Set("SendPayInCollectData", true);
-            Set("Discount", (int)DictountType.CardType);
+            Set("Discount", (int)SberbankProcessing.DiscountType.CardType);
             Set("CardType", "2");
             Set("DiscountType", "Карта банка");
-            var discount = new DiscountType { Name = "Карта банка" };
+            var discount = new StandIn.DiscountType { Name = "Карта банка" };
             host.DiscountTypes.Add(discount);
             var order = NewOrder(500m);
 
@@ -181,13 +181,13 @@ namespace Resto.Front.Api.SberbankPlugin.Tests
         {
             var bins = Path.Combine(Root, "discount-bins.csv");
             File.WriteAllText(bins, "bin;bank;country;type;level\n220220;SB;RU;MIR;STD\n427638;SB;RU;VISA;GOLD\n");
-            Set("Discount", (int)DictountType.Bin);
+            Set("Discount", (int)SberbankProcessing.DiscountType.Bin);
             Set("BinFilePath", bins);
             using (new SberbankPlugin())
             {
             }
             Set("DiscountType", "Скидка");
-            var discount = new DiscountType { Name = "Скидка" };
+            var discount = new StandIn.DiscountType { Name = "Скидка" };
             host.DiscountTypes.Add(discount);
             Func<string, int> discounts = card =>
             {
@@ -198,7 +198,7 @@ namespace Resto.Front.Api.SberbankPlugin.Tests
 
             Assert.Equal(1, discounts("4276380012345678"));
             Assert.Equal(0, discounts("5469000012345678"));
-            Set("Discount", (int)DictountType.Pattern);
+            Set("Discount", (int)SberbankProcessing.DiscountType.Pattern);
             Set("Pattern", "(");
             Assert.Equal(0, discounts("5469000012345678"));
             Assert.StartsWith("Error [Sberbank]", host.Messages.Last());

@@ -23,7 +23,7 @@ namespace Resto.Front.Api.SberbankPlugin.Tests
         {
             var file = Path.Combine(Root, "bins.csv");
             File.WriteAllText(file, "bin;bank;country;type;level\n427600;SB;RU;VISA;CLASSIC\n220220,SB,RU,MIR,STD\n5469\tSB\tRU\tMC\tGOLD\n111111;short;line\n");
-            Set("Discount", (int)DictountType.Bin);
+            Set("Discount", (int)DiscountType.Bin);
             Set("BinFilePath", file);
 
             using (new SberbankPlugin())

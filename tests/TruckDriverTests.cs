@@ -32,7 +32,7 @@ namespace Resto.Front.Api.SberbankPlugin.Tests
             File.WriteAllText(data, "{ \"Cards\": [\"DRIVER-1\"], \"Products\": { \"101\": { \"Rate\": 10 }, \"102\": { \"Rate\": 5, \"Limit\": 2 }, \"205\": { \"Rate\": 15 } } }");
             server.Start(port, data);
             Set("TruckServer", $"http://127.0.0.1:{port}/");
-            Set("Discount", (int)DictountType.TruckDriver);
+            Set("Discount", (int)SberbankProcessing.DiscountType.TruckDriver);
             card = host.AddPaymentType("Сбербанк", PaymentTypeKind.CreditCard, "Sberbank");
             truck = host.AddPaymentType("Дальнобойщики", PaymentTypeKind.CreditCard, "TruckDriver");
             try

@@ -11,7 +11,7 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
     /// <summary>
     /// Вид скидки по карте (настройка Discount); 0 и меньше — скидки выключены.
     /// </summary>
-    public enum DictountType
+    public enum DiscountType
     {
         None = 0,
         CardType,
