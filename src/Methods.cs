@@ -36,7 +36,7 @@ namespace Resto.Front.Api.SberbankPlugin
         /// <summary>
         /// Получение элементов для атола
         /// </summary>
-        public static Item[] GetTruckUtems(IOrder order)
+        public static Item[] GetTruckItems(IOrder order)
         {
             // Items are numbered in order, with each product followed by its modifiers, so Index
             // keeps increasing across both.
@@ -93,7 +93,7 @@ namespace Resto.Front.Api.SberbankPlugin
         }
 
         /// <summary>
-        /// Positions follow the same product-then-modifier order as GetTruckUtems; amounts use
+        /// Positions follow the same product-then-modifier order as GetTruckItems; amounts use
         /// Cost, not ResultSum.
         /// </summary>
         public static ChequeItem[] GetCheque(IOrder order)

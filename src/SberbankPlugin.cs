@@ -207,7 +207,7 @@ namespace Resto.Front.Api.SberbankPlugin
       this.subscriptions.Push(spasibo);
 
       // Attaches any stored slip for the order after the cash cheque.
-      this.subscriptions.Push(PluginContext.Notifications.SubscribeOnCashChequePrinting(CashChequePringing));
+      this.subscriptions.Push(PluginContext.Notifications.SubscribeOnCashChequePrinting(CashChequePrinting));
       // Puts the stored slip into the order receipt's "bank_slip" section.
       this.subscriptions.Push(new PrintHandler());
 
@@ -264,7 +264,7 @@ namespace Resto.Front.Api.SberbankPlugin
       }
     }
 
-    public CashCheque CashChequePringing(Guid orderId)
+    public CashCheque CashChequePrinting(Guid orderId)
     {
       // Returns null for orders with no stored slip.
       if (Slips.ContainsKey(orderId))
@@ -339,13 +339,13 @@ namespace Resto.Front.Api.SberbankPlugin
 	  {
 	    // Exceptions are not caught here. The shift-closing handler catches them, but the button
 	    // handlers do not.
-	    var responce = Sberbank.Sverka();
-	    PluginContext.Log.Info(responce.ToString());
-	    if (responce.Success)
+	    var response = Sberbank.Sverka();
+	    PluginContext.Log.Info(response.ToString());
+	    if (response.Success)
 	    {
 	      var doc = new ReceiptSlip
 	                  {
-	                    Doc = Methods.GetPrintDoc(responce.Cheque)
+	                    Doc = Methods.GetPrintDoc(response.Cheque)
 	                  };
         printer.Print(doc);
 		}
@@ -357,13 +357,13 @@ namespace Resto.Front.Api.SberbankPlugin
 
 	  private void ShortReport(IReceiptPrinter printer)
 	  {
-	    var responce = Sberbank.ShortReport();
-	    PluginContext.Log.Info(responce.ToString());
-	    if (responce.Success)
+	    var response = Sberbank.ShortReport();
+	    PluginContext.Log.Info(response.ToString());
+	    if (response.Success)
 	    {
 	      var doc = new ReceiptSlip
 	                  {
-	                    Doc = Methods.GetPrintDoc(responce.Cheque)
+	                    Doc = Methods.GetPrintDoc(response.Cheque)
                   };
 	      printer.Print(doc);
 	    }
@@ -375,13 +375,13 @@ namespace Resto.Front.Api.SberbankPlugin
 
 	  private void Report(IReceiptPrinter printer)
 	  {
-	    var responce = Sberbank.Report();
-	    PluginContext.Log.Info(responce.ToString());
-	    if (responce.Success)
+	    var response = Sberbank.Report();
+	    PluginContext.Log.Info(response.ToString());
+	    if (response.Success)
 	    {
 	      var doc = new ReceiptSlip
 	                  {
-	                    Doc = Methods.GetPrintDoc(responce.Cheque)
+	                    Doc = Methods.GetPrintDoc(response.Cheque)
                   };
 	      printer.Print(doc);
 	    }

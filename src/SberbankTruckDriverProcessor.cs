@@ -97,13 +97,13 @@ namespace Resto.Front.Api.SberbankPlugin
                 // no transaction. The last argument is ResultSum minus this payment only while the
                 // order has no discount (ResultSum equals FullSum); otherwise ResultSum is passed
                 // unchanged.
-                var responce =
+                var response =
                            TruckMethods.PaymentRequest(JsonConvert.DeserializeObject<Transaction>(PluginContext.Operations.TryGetOrderExternalDataByKey(order.Id, "truck")), sum, sumPaymentNotSber, sumNotPaymentCard, order.ResultSum == order.FullSum ? order.ResultSum - sum : order.ResultSum);
                 // Any non-zero error code fails the payment, and the processor's own description
                 // is shown to the cashier.
-                if (responce.ErrorCode != 0)
+                if (response.ErrorCode != 0)
                 {
-                    throw new PaymentActionFailedException(responce.ErrorDescription);
+                    throw new PaymentActionFailedException(response.ErrorDescription);
                 }
             }
             catch (PaymentActionFailedException)
@@ -139,10 +139,10 @@ namespace Resto.Front.Api.SberbankPlugin
                 PluginContext.Log.InfoFormat("Производится возрат оплаты типом - дальнобойщки на сумму {0} руб. Заказ:{1}", sum, orderId);
                 // Uses the same sum split and the same discount rule for the last argument as Pay,
                 // so the return mirrors the payment.
-                var responce = TruckMethods.ReturnRequest(JsonConvert.DeserializeObject<Transaction>(PluginContext.Operations.TryGetOrderExternalDataByKey(orderId.Value, "truck")), sum, sumPaymentNotSber, sumNotPaymentCard, order.ResultSum == order.FullSum ? order.ResultSum - sum : order.ResultSum);
-                if (responce.ErrorCode != 0)
+                var response = TruckMethods.ReturnRequest(JsonConvert.DeserializeObject<Transaction>(PluginContext.Operations.TryGetOrderExternalDataByKey(orderId.Value, "truck")), sum, sumPaymentNotSber, sumNotPaymentCard, order.ResultSum == order.FullSum ? order.ResultSum - sum : order.ResultSum);
+                if (response.ErrorCode != 0)
                 {
-                    throw new PaymentActionFailedException(responce.ErrorDescription);
+                    throw new PaymentActionFailedException(response.ErrorDescription);
                 }
             }
             catch (PaymentActionFailedException)

@@ -76,8 +76,8 @@ namespace Resto.Front.Api.SberbankPlugin.Tests
             var order = NewOrder(60m);
             Pay(order, 60m);
 
-            Assert.Same(host.Printed.Single(), plugin.CashChequePringing(order.Id).AfterCheque);
-            Assert.Null(plugin.CashChequePringing(Guid.NewGuid()));
+            Assert.Same(host.Printed.Single(), plugin.CashChequePrinting(order.Id).AfterCheque);
+            Assert.Null(plugin.CashChequePrinting(Guid.NewGuid()));
         }
 
         [Fact]

@@ -170,13 +170,13 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
         /// <param name="amountCard">Сумма carta</param>
         /// <param name="pan4">Последние 4 цифры карты</param>
         /// <param name="hash">Хэш-код карты</param>
-        /// <param name="amountbouns">Сумма списания спасибо</param>
+        /// <param name="amountBonus">Сумма списания спасибо</param>
         /// <param name="withdrawbonus">сумма списания бонусов</param>
         /// <param name="receipt">Перадается если оплата через терминал</param>
         /// <param name="cheque">Перадается если оплата через терминал</param>
         /// <param name="items">Строки заказа</param>
         /// <returns>AuthPoints_V1 ответ </returns>
-        public static SpasiboInfo AuthPoints(decimal amountNal, decimal amountCard, decimal amountOtherCard, decimal amountbouns, decimal withdrawbonus, string receipt, 
+        public static SpasiboInfo AuthPoints(decimal amountNal, decimal amountCard, decimal amountOtherCard, decimal amountBonus, decimal withdrawbonus, string receipt, 
                                              string cheque, string pan4, string hash, List<ChequeItem> items)
         {
             try
@@ -208,7 +208,7 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
                 // Total in kopecks is the sum of all five parts, each truncated separately below,
                 // so the total can differ from the sum of the payment items by a kopeck. Example:
                 // parts 10.005 and 5.005 give 1501 here but 1000 + 500 = 1500 across the items.
-                authRequest.Amount = ((int)((amountNal + amountCard + amountOtherCard + amountbouns + withdrawbonus) * 100)).ToString();
+                authRequest.Amount = ((int)((amountNal + amountCard + amountOtherCard + amountBonus + withdrawbonus) * 100)).ToString();
 
                 
                 // Payment items are added only for non-zero parts, in the order P, C, I, K, N; a
@@ -244,11 +244,11 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
                     authRequest.Payment.AddItem(paymentItem);
                 }
 
-                if (amountbouns != 0)
+                if (amountBonus != 0)
                 {
                     winpcxLib.winpcxPaymentItem paymentItem = PCX.CreatePaymentItem();
                     paymentItem.PayMeans = "N";
-                    paymentItem.Amount = ((int)(amountbouns * 100)).ToString();
+                    paymentItem.Amount = ((int)(amountBonus * 100)).ToString();
                     authRequest.Payment.AddItem(paymentItem);
                 }
 
@@ -328,14 +328,14 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
         /// <param name="amountCard">Сумма carta</param>
         /// <param name="pan4">Последние 4 цифры карты</param>
         /// <param name="hash">Хэш-код карты</param>
-        /// <param name="amountbouns">Сумма списания спасибо</param>
+        /// <param name="amountBonus">Сумма списания спасибо</param>
         /// <param name="withdrawbonus">сумма списания бонусов</param>
         /// <param name="receipt">Перадается если оплата через терминал</param>
         /// <param name="cheque">Перадается если оплата через терминал</param>
         /// <param name="origID">ID транзакции НРД (tid)</param>
         /// <param name="items">Строки заказа</param>
         /// <returns>Refund result</returns>
-        public static SpasiboInfo RefundPoints(decimal amountNal, decimal amountCard, decimal amountOtherCard, decimal amountbouns, decimal withdrawbonus, string receipt, 
+        public static SpasiboInfo RefundPoints(decimal amountNal, decimal amountCard, decimal amountOtherCard, decimal amountBonus, decimal withdrawbonus, string receipt, 
                                                string cheque, string pan4, string hash, string origID, List<ChequeItem> items)
         {
             try
@@ -370,7 +370,7 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
                 refundRequest.ClientID = hash.ToUpper();    //код карты должен быть заглавными буквами
                 refundRequest.ClientIDType = (int)enClientIDType.ID_CARD_HASH;
                 refundRequest.Currency = "643";
-                refundRequest.Amount = ((int)((amountNal + amountCard + amountOtherCard + amountbouns + withdrawbonus) * 100)).ToString();
+                refundRequest.Amount = ((int)((amountNal + amountCard + amountOtherCard + amountBonus + withdrawbonus) * 100)).ToString();
 
                 
                 if (withdrawbonus != 0)
@@ -403,11 +403,11 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
                     refundRequest.Payment.AddItem(paymentItem);
                 }
 
-                if (amountbouns != 0)
+                if (amountBonus != 0)
                 {
                     winpcxLib.winpcxPaymentItem paymentItem = PCX.CreatePaymentItem();
                     paymentItem.PayMeans = "N";
-                    paymentItem.Amount = ((int)(amountbouns * 100)).ToString();
+                    paymentItem.Amount = ((int)(amountBonus * 100)).ToString();
                     refundRequest.Payment.AddItem(paymentItem);
                 }
 

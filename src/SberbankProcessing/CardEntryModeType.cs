@@ -47,12 +47,12 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
         /// Matches the code against each constant's value, for example "67" gives ("C", "Считан
         /// чипа"). Both checks compare the same string value.
         /// </summary>
-        public static (string, string) GetDescription(string card_enty_type)
+        public static (string, string) GetDescription(string cardEntryMode)
         {
             // Every public field here must be a const with a Description attribute; a field
             // without the attribute would make the lookup below throw on a match.
-            var field = typeof(CardEntryModeType).GetFields().FirstOrDefault(x => x.GetRawConstantValue().ToString() == card_enty_type ||
-                                                                                  x.GetValue(null).ToString() == card_enty_type);
+            var field = typeof(CardEntryModeType).GetFields().FirstOrDefault(x => x.GetRawConstantValue().ToString() == cardEntryMode ||
+                                                                                  x.GetValue(null).ToString() == cardEntryMode);
 
             if (field == null)
             {

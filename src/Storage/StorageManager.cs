@@ -16,9 +16,9 @@ namespace Resto.Front.Api.SberbankPlugin.Storage
 
         private readonly IDbConnection connection;
 
-        private static readonly StorageManager instanse = new StorageManager();
+        private static readonly StorageManager instance = new StorageManager();
 
-        internal static StorageManager Instance => instanse;
+        internal static StorageManager Instance => instance;
 
         private StorageManager()
         {

@@ -59,7 +59,7 @@ namespace Resto.Front.Api.SberbankPlugin.TruckDiscount
 
         public static Message PrepareRequest(Result res, IOrder order)
         {
-            var items = Methods.GetTruckUtems(order);
+            var items = Methods.GetTruckItems(order);
 
             // Amounts are sent in kopecks: a ResultSum of 123.45 becomes 12345; any fraction of a
             // kopeck is cut off, not rounded.
