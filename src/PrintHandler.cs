@@ -71,10 +71,10 @@ namespace Resto.Front.Api.SberbankPlugin
                     continue;
                 }
 
-                var xpaymentelement = SberbankPlugin.Slips[guid];
+                var slip = SberbankPlugin.Slips[guid];
                 // The loop walks a copy of Elements(), so replacing this element does not end it and
                 // every matching section is replaced.
-                element.ReplaceWith(xpaymentelement);
+                element.ReplaceWith(slip);
                 changed = true;
             }
 

@@ -151,9 +151,9 @@ namespace Resto.Front.Api.SberbankPlugin
                             case DiscountType.Bin:
                                 // The first matching prefix is enough; the inner break leaves only
                                 // the foreach, and the break after it leaves the switch.
-                                foreach (var bins in SberbankPlugin.Bins)
+                                foreach (var bin in SberbankPlugin.Bins)
                                 {
-                                    if (result.Card.StartsWith(bins))
+                                    if (result.Card.StartsWith(bin))
                                     {
                                         discountAction = DiscountAction.UseDiscount;
                                         break;

@@ -26,7 +26,7 @@ namespace Resto.Front.Api.SberbankPlugin
   [PluginLicenseModuleId(21018208)]
   public class SberbankPlugin : IFrontPlugin
   {
-    private static SberbankTruckDriverProcessor paymentSystem3;
+    private static SberbankTruckDriverProcessor truckDriverProcessor;
     private readonly Stack<IDisposable> subscriptions;
     public void Dispose()
     {
@@ -45,7 +45,7 @@ namespace Resto.Front.Api.SberbankPlugin
     {
       // Gives null when the truck-driver processor was never created or no active payment type
       // uses it.
-      get { return PluginContext.Operations.GetActivePaymentTypes(paymentSystem3).FirstOrDefault(); }
+      get { return PluginContext.Operations.GetActivePaymentTypes(truckDriverProcessor).FirstOrDefault(); }
     }
 
     public SberbankPlugin()
@@ -57,12 +57,12 @@ namespace Resto.Front.Api.SberbankPlugin
       // Searches only the top-level folders of the current directory's drive root for pinpad.ini.
       // When none has it the plugin asks to shut down, but the constructor still goes on with the
       // rest of the setup below.
-      var drives = Directory.GetDirectories(Directory.GetDirectoryRoot(Directory.GetCurrentDirectory()));
+      var folders = Directory.GetDirectories(Directory.GetDirectoryRoot(Directory.GetCurrentDirectory()));
       var shutdown = true;
-      foreach (var drive in drives)
+      foreach (var folder in folders)
       {
-        PluginContext.Log.Info(drive + " " + Path.Combine(drive, "pinpad.ini"));
-        if (File.Exists(Path.Combine(drive,"pinpad.ini")))
+        PluginContext.Log.Info(folder + " " + Path.Combine(folder, "pinpad.ini"));
+        if (File.Exists(Path.Combine(folder,"pinpad.ini")))
         {
           shutdown = false;
           break;
@@ -121,12 +121,12 @@ namespace Resto.Front.Api.SberbankPlugin
         case SberbankProcessing.DiscountType.TruckDriver:
           {
             PluginContext.Log.Info("Лояльность Дальнобойщики");
-            paymentSystem3 = new SberbankTruckDriverProcessor();
+            truckDriverProcessor = new SberbankTruckDriverProcessor();
             try
             {
               // The truck-driver system registers first and never allows returns on a closed
               // session, unlike the main card system below.
-              this.subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(paymentSystem3, false));
+              this.subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(truckDriverProcessor, false));
             }
             catch (LicenseRestrictionException licenseRestrictionException)
             {
@@ -140,8 +140,8 @@ namespace Resto.Front.Api.SberbankPlugin
             {
               PluginContext.Log.WarnFormat(
                 "Payment system '{0}': '{1}' wasn't registered. Reason: {2}",
-                paymentSystem3.PaymentSystemKey,
-                paymentSystem3.PaymentSystemName,
+                truckDriverProcessor.PaymentSystemKey,
+                truckDriverProcessor.PaymentSystemName,
                 paymentSystemRegistrationException.Message);
                 PluginContext.Shutdown("Not inited");
                 return;

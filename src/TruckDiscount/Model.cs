@@ -83,7 +83,7 @@ namespace Resto.Front.Api.SberbankPlugin.TruckDiscount
         public int TaxInAmount { get; set; }
     }
 
-    public class PriceClsdd
+    public class ItemPrice
     {
         public int Mode { get; set; }
         public int Price { get; set; }
@@ -108,7 +108,7 @@ namespace Resto.Front.Api.SberbankPlugin.TruckDiscount
         public string QuantityUnitName { get; set; }
         public string PriceUnitName { get; set; }
         public Preset Preset { get; set; }
-        public PriceClsdd Price { get; set; }
+        public ItemPrice Price { get; set; }
     }
 
     /// <summary>
