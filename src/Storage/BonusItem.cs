@@ -15,15 +15,15 @@ namespace Resto.Front.Api.SberbankPlugin.Storage
 
         private string _Card;
 
-        private string _Transaction;
+        private string _TransactionId;
 
-        private string _Track;
+        private string _Hash;
 
-        private decimal _Sum;
+        private decimal _SumBonus;
 
         private bool _IsProcessed;
 
-        private string _Surname;
+        private string _Receipt;
 
         private decimal _SumCard;
 
@@ -69,16 +69,16 @@ namespace Resto.Front.Api.SberbankPlugin.Storage
             }
         }
 
-        [Column(Storage = "_Transaction", CanBeNull = false)]
+        [Column(Storage = "_TransactionId", CanBeNull = false)]
         public string TransactionId
         {
-            get => _Transaction;
+            get => _TransactionId;
             set
             {
-                if (_Transaction != value)
+                if (_TransactionId != value)
                 {
                     SendPropertyChanging();
-                    _Transaction = value;
+                    _TransactionId = value;
                     SendPropertyChanged("TransactionId");
                 }
             }
@@ -88,16 +88,16 @@ namespace Resto.Front.Api.SberbankPlugin.Storage
         /// The property and the column are named differently. The schema uses the column name Name,
         /// while code uses Hash.
         /// </summary>
-        [Column(Name = "Name", Storage = "_Track")]
+        [Column(Name = "Name", Storage = "_Hash")]
         public string Hash
         {
-            get => _Track;
+            get => _Hash;
             set
             {
-                if (_Track != value)
+                if (_Hash != value)
                 {
                     SendPropertyChanging();
-                    _Track = value;
+                    _Hash = value;
                     SendPropertyChanged("Hash");
                 }
             }
@@ -106,16 +106,16 @@ namespace Resto.Front.Api.SberbankPlugin.Storage
         /// <summary>
         /// Stored in the column Sum. ChangeSumBonus ignores updates once IsProcessed is set.
         /// </summary>
-        [Column(Name = "Sum", Storage = "_Sum")]
+        [Column(Name = "Sum", Storage = "_SumBonus")]
         public decimal SumBonus
         {
-            get => _Sum;
+            get => _SumBonus;
             set
             {
-                if (_Sum != value)
+                if (_SumBonus != value)
                 {
                     SendPropertyChanging();
-                    _Sum = value;
+                    _SumBonus = value;
                     SendPropertyChanged("SumBonus");
                 }
             }
@@ -140,16 +140,16 @@ namespace Resto.Front.Api.SberbankPlugin.Storage
         /// Stored in the column Surname. It is not nullable, so a null receipt is rejected on
         /// submit.
         /// </summary>
-        [Column(Name = "Surname", Storage = "_Surname", CanBeNull = false)]
+        [Column(Name = "Surname", Storage = "_Receipt", CanBeNull = false)]
         public string Receipt
         {
-            get => _Surname;
+            get => _Receipt;
             set
             {
-                if (_Surname != value)
+                if (_Receipt != value)
                 {
                     SendPropertyChanging();
-                    _Surname = value;
+                    _Receipt = value;
                     SendPropertyChanged("Receipt");
                 }
             }
