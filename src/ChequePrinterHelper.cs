@@ -60,7 +60,6 @@ namespace Resto.Front.Api.SberbankPlugin
 
                 var cheque = Methods.GetCheque(order).ToList();
 
-                var payments = order.Payments;
                 decimal cashSum = 0;
                 var cardSum = bonusItem.SumCard;
                 var bonusSum = bonusItem.SumBonus;
@@ -109,8 +108,7 @@ namespace Resto.Front.Api.SberbankPlugin
                     StorageManager.Instance.SetProcessed(orderId, chi.TransactionID);
                     PluginContext.Log.Info("Успешно. Начисление бонусов произведено. TID: " + chi.TransactionID);
                     PluginContext.Log.Info("Чек:\r\n" + chi.Cheque);
-                    var xel = Methods.GetPrintDoc(chi.Cheque);
-                    return new CashCheque { AfterCheque = xel };
+                    return new CashCheque { AfterCheque = Methods.GetPrintDoc(chi.Cheque) };
                 }
 
                 PluginContext.Log.InfoFormat("Код ошибки:{0}. Описание:{1}", chi.ErrorCode, chi.ErrorMessage);

@@ -26,7 +26,7 @@ namespace Resto.Front.Api.SberbankPlugin
         /// Splits bank slip text on 0x01 and 0x1B into pages, drops empty pages, and puts a pagecut
         /// between pages but not after the last one.
         /// </summary>
-        public static System.Xml.Linq.XElement GetPrintDoc(string cheque)
+        public static XElement GetPrintDoc(string cheque)
         {
             char[] separator = new char[] { '\x0001', '\x001B' };
             var strings = cheque.Split(separator, StringSplitOptions.RemoveEmptyEntries);

@@ -93,7 +93,6 @@ namespace Resto.Front.Api.SberbankPlugin
 
                 PluginContext.Log.Info("Возврат начисления бонусов");
 
-                var pay = order.Payments;
                 decimal cashSum = 0;
                 var cardSum = bonusItem.SumCard;
                 var bonusSum = bonusItem.SumBonus;

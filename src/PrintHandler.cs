@@ -41,7 +41,7 @@ namespace Resto.Front.Api.SberbankPlugin
             {
                 // With order printing switched off in settings, every element is skipped, so null
                 // is always returned.
-                if (!Resto.Front.Api.SberbankPlugin.Properties.Settings.Default.EnableOrderPrint)
+                if (!Settings.Default.EnableOrderPrint)
                     continue;
 
                 if (element.Name.LocalName != "section")

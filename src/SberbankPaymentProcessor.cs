@@ -524,9 +524,8 @@ namespace Resto.Front.Api.SberbankPlugin
             try
             {
                 PluginContext.Log.InfoFormat("Производится операция возврата. Сумма: {0} руб.", sum);
-                Result result = null;
                 // With no order there is no RRN, so only a refund by amount is tried.
-                result = Sberbank.ReturnPayment(sum);
+                Result result = Sberbank.ReturnPayment(sum);
 
                 PluginContext.Log.InfoFormat("Код ошибки:{0}. Описание:{1}", result.ErrorCode, result.ErrorMessage);
 

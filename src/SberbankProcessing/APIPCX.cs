@@ -33,39 +33,32 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
         }
 
         /// <returns>object to be used by all API routines</returns>
-        /// <exception cref="ArgumentNullException">Type for WinPCX can't be allocated</exception>
         /// <exception cref="Exception">PCX initialization error</exception>
         private static winpcxLib.WinPCXCtrl InitPCX()
         {
             // The control is constructed directly from its interop class (no COM activation on
             // Mono).
-            if (new winpcxLib.WinPCXCtrl() is winpcxLib.WinPCXCtrl pcx)
+            var pcx = new winpcxLib.WinPCXCtrl();
+            pcx.ConnectionString = Properties.Settings.Default.ConnectionString;
+            pcx.ConnectTimeout = Properties.Settings.Default.ConnectTimeout;
+            pcx.SendRecvTimeout = Properties.Settings.Default.SendRecvTimeout;
+            pcx.BackgndFlushPeriod = Properties.Settings.Default.BackgndFlushPeriod;
+            pcx.Terminal = Properties.Settings.Default.Terminal;
+            pcx.Location = Properties.Settings.Default.Location;
+            pcx.PartnerID = Properties.Settings.Default.PartnerID; 
+            pcx.CertSubjectName = Properties.Settings.Default.CertSubjectName;
+            // All connection settings must be set before Init; any non-zero code is turned
+            // into an exception carrying the component's own message.
+            var rc = pcx.Init();
+
+            if (rc != 0)
             {
-                pcx.ConnectionString = Properties.Settings.Default.ConnectionString;
-                pcx.ConnectTimeout = Properties.Settings.Default.ConnectTimeout;
-                pcx.SendRecvTimeout = Properties.Settings.Default.SendRecvTimeout;
-                pcx.BackgndFlushPeriod = Properties.Settings.Default.BackgndFlushPeriod;
-                pcx.Terminal = Properties.Settings.Default.Terminal;
-                pcx.Location = Properties.Settings.Default.Location;
-                pcx.PartnerID = Properties.Settings.Default.PartnerID; 
-                pcx.CertSubjectName = Properties.Settings.Default.CertSubjectName;
-                // All connection settings must be set before Init; any non-zero code is turned
-                // into an exception carrying the component's own message.
-                var rc = pcx.Init();
-
-                if (rc != 0)
-                {
-                    var errmsg = pcx.GetErrorMessage(rc);
-                    throw new Exception(errmsg);
-                }
-
-                // Background flushing starts only after a successful Init.
-                pcx.EnableBkgndFlush(1);
-                return pcx;
+                throw new Exception(pcx.GetErrorMessage(rc));
             }
 
-            // Reached only when the created object does not implement the expected interface.
-            throw new ArgumentNullException("PCX не проинициализирована");
+            // Background flushing starts only after a successful Init.
+            pcx.EnableBkgndFlush(1);
+            return pcx;
         }
 
         internal static void Start()

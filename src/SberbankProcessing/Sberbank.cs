@@ -38,7 +38,7 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
             StringBuilder sb = new StringBuilder();
             // A new XmlSerializer is built on every call; for this type constructor the framework
             // caches the generated assembly, so this does not leak one per call.
-            System.Xml.Serialization.XmlSerializer ser = new System.Xml.Serialization.XmlSerializer(typeof(InfoResult));
+            XmlSerializer ser = new XmlSerializer(typeof(InfoResult));
             ser.Serialize(new StringWriter(sb), entry);
             return sb.ToString();
         }
@@ -335,9 +335,6 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
                     var card = server.GParamString("ClientCard");
                     var cardType = server.GParamString("CardType");
 
-                    var CardLSData = server.GParamString("CardLSData");
-                    var CardData = server.GParamString("CardData");
-                    var LoyaltyIdentifier = server.GParamString("LoyaltyIdentifier");
                     var OutText = server.GParamString("OutText");
                     result.RRN = server.GParamString("RRN");
 
