@@ -160,7 +160,7 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
         /// Отправка на сервер PCX клиентской информации об авторизуемом чеке
         /// </summary>
         /// <param name="amountNal">Сумма оплаты наличными</param>
-        /// <param name="amountCard">Сумма carta</param>
+        /// <param name="amountCard">Сумма оплаты картой</param>
         /// <param name="pan4">Последние 4 цифры карты</param>
         /// <param name="hash">Хэш-код карты</param>
         /// <param name="amountBonus">Сумма списания спасибо</param>
@@ -318,7 +318,7 @@ namespace Resto.Front.Api.SberbankPlugin.SberbankProcessing
         /// Отправка на сервер PCX клиентской информации об авторизуемом чеке
         /// </summary>
         /// <param name="amountNal">Сумма оплаты наличными</param>
-        /// <param name="amountCard">Сумма carta</param>
+        /// <param name="amountCard">Сумма оплаты картой</param>
         /// <param name="pan4">Последние 4 цифры карты</param>
         /// <param name="hash">Хэш-код карты</param>
         /// <param name="amountBonus">Сумма списания спасибо</param>
