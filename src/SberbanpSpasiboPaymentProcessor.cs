@@ -258,6 +258,8 @@ namespace Resto.Front.Api.SberbankPlugin
                 if (res.Success)
                 {
                     PluginContext.Log.Info(res.Cheque);
+                    // The points are given back, so the accrual and the refund on deletion no longer count them.
+                    StorageManager.Instance.ChangeSumBonus(orderId.Value, 0);
                     
                     var doc = new ReceiptSlip
                     {
@@ -481,6 +483,8 @@ namespace Resto.Front.Api.SberbankPlugin
                 if (res.Success)
                 {
                     PluginContext.Log.Info(res.Cheque);
+                    // The points are given back, so the accrual and the refund on deletion no longer count them.
+                    StorageManager.Instance.ChangeSumBonus(orderId.Value, 0);
                     
                     var doc = new ReceiptSlip
                     {

@@ -114,6 +114,15 @@ namespace Resto.Front.Api.SberbankPlugin.Tests
 
             Assert.Equal("50000", Points());
             Assert.Contains("Отмена транзакции 1-000001", Slip());
+
+            // The reversed points no longer count: the cash paid instead earns them.
+            host.AddPayment(order, host.AddPaymentType("Наличные", PaymentTypeKind.Cash), 300m);
+            using (new ChequePrinterHelper())
+            {
+                Assert.Contains(Assert.Single(host.PrintCashCheque(order.Id)).AfterCheque.Elements("left"), e => e.Value == "Начислено: 1.50");
+            }
+            Assert.Contains(host.Log, l => l.Contains("Оплачено наличными: 300, картой сбербанка : 0, картой не сбербанка: 0, бонусами: 0."));
+            Assert.Equal("50150", Points());
         }
 
         [Fact]
